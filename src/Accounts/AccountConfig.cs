@@ -10,7 +10,6 @@ namespace ScreeRecSetup.Accounts
 	using System.Web.Script.Serialization;
 
 	using ScreeRecSetup.Models;
-	using ScreeRecSetup.UI;
 	using ScreeRecSetup.Until;
 	using ScreeRecSetup.Common;
 

@@ -5,6 +5,8 @@ namespace ScreeRecSetup.Help
 	using System.Linq;
 	using System.Windows;
 
+	using ScreeRecSetup.ViewModel;
+
 	/// <summary>
 	/// Holds the chosen interface language and swaps the merged language resource dictionary when
 	/// it changes.

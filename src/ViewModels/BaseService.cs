@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ScreeRecSetup.ViewModels
+namespace ScreeRecSetup.ViewModel
 {
     public abstract class BaseService : INotifyPropertyChanged
     {
