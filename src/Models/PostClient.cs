@@ -431,17 +431,16 @@ namespace ScreeRecSetup.Models
 
 		/// <summary>
 		/// Minimal JSON writer for strings, Dictionary&lt;string, object&gt;, List&lt;object&gt;
-		/// and null. Quotes and backslashes are not escaped, null becomes an empty value, and other
-		/// types use ToString (true becomes "True").
+		/// and null. Strings are escaped, null becomes null, and other types use ToString (true
+		/// becomes "True").
 		/// </summary>
 		private static string ToJson(object obj)
 		{
 			var result = "";
-			if (obj is string)
+			if (obj is string str)
 			{
-				// Example: a string abc is written as "abc"; a string that itself holds a quote
-				// produces invalid JSON.
-				result = string.Format("\"{0}\"", obj);
+				// Example: a string C:\a"b is written as "C:\\a\"b".
+				result = JsonConvert.ToString(str);
 			}
 			else if (obj is Dictionary<string, object> dictDataObj)
 			{
@@ -453,7 +452,7 @@ namespace ScreeRecSetup.Models
 			}
 			else if (obj == null)
 			{
-				result = "";
+				result = "null";
 			}
 			else
 			{
