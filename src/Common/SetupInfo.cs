@@ -120,6 +120,9 @@ namespace ScreeRecSetup.Common
 
 			//json除了apple 渠道
 			GrayUrl = $"https://packages.screenrec.example/web/SemConfig/ScreenRec/ScreenRec-Official.json";
+			//帳號配置,與GrayUrl同一目錄
+			AccountFileName = "ScreenRec-Account.txt";
+			url = $"https://packages.screenrec.example/web/SemConfig/ScreenRec/{AccountFileName}";
 
 			Role_OutermostFolder = "WonderfulScreenRecConfig";
 			Role_InnerFileName = "ScreenRec-Official"; //可以是"ScreenRec-Official"(Official) OR "ScreenRec-Apple"(Apple)
@@ -140,6 +143,8 @@ namespace ScreeRecSetup.Common
 
 			// The role file is stored with a .json extension, while GrayRoleFileName uses .txt.
 			GrayRoleLocationPath = Utils.CreatUserRoleFilePath($"{Role_InnerFileName}.json", Role_OutermostFolder);
+
+			AccountLocationPath = Utils.CreatUserRoleFilePath(AccountFileName, AccountFolder);
 		}
 
 		/// <summary>
