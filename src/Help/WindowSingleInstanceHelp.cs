@@ -12,9 +12,16 @@ namespace ScreeRecSetup.Help
 		protected override bool OnStartup(StartupEventArgs e)
 		{
 			base.OnStartup(e);
+			App app = new App();
+			app.Run();
 			// Returning false stops the base class from running its own message loop after
 			// startup.
 			return false;
+		}
+		protected override void OnStartupNextInstance(StartupNextInstanceEventArgs e)
+		{
+			base.OnStartupNextInstance(e);
+			TopMostHelp.TopMostWindows();
 		}
 	}
 }
