@@ -1,5 +1,10 @@
+using ScreeRecSetup.Accounts;
 using ScreeRecSetup.Common;
 using ScreeRecSetup.Help;
+using ScreeRecSetup.Models;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 namespace ScreeRecSetup
 {
@@ -22,7 +27,23 @@ namespace ScreeRecSetup
         protected override void OnStartup(StartupEventArgs e)
         {         
             base.OnStartup(e);
-            
+            DispatcherUnhandledException += (sender, args) => SendNetPowerTools.TrackInstallerAbnormal(args.Exception.ToString());
+            SendNetPowerTools.TrackInstallerBegin();
+            // Config, campaign and account look-ups go to the network, so they run off the UI thread.
+            Task.Run(() =>
+            {
+                AccountConfig.DownLoadAppConfig();
+                SetupInfo.Current.DownExeName = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
+                var semDic = SetupInfo.Current.Platform == PublishPlatform.GoogleSEM
+                    ? PostClient.GetSEMInfoGoogleAds(SetupInfo.Current.DownExeName, 0)
+                    : PostClient.GetSEMInfo(SetupInfo.Current.DownExeName, 0);
+                SendNetPowerTools.TrackKidDownComplet(semDic != null, SetupInfo.Current.DownExeName);
+                if (semDic != null)
+                {
+                    SetupInfo.Current.SemDic = semDic;
+                }
+                new AccountConfig() { SureDelegate = PostClient.configPostPreporty }.DownLoadAccountConfig();
+            });
         }
     }
 
