@@ -12,6 +12,7 @@ namespace ScreeRecSetup.Common
 	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.Globalization;
+	using System.Linq;
 	using System.Runtime.CompilerServices;
 
 	using ScreeRecSetup.Models;
@@ -329,9 +330,32 @@ namespace ScreeRecSetup.Common
 
 
 		#region 語言檔
+		/// <summary>
+		/// Reads the language that the user chose in the main program (a culture name or a
+		/// two-letter code under AppRegPath); with none stored, or one the list does not hold, the
+		/// culture read at construction stays.
+		/// </summary>
 		public void LoadChangeLanuage()
 		{
-
+			try
+			{
+				string stored = Microsoft.Win32.Registry.GetValue(AppRegPath, "Language", null) as string;
+				if (string.IsNullOrEmpty(stored))
+				{
+					return;
+				}
+				List<ArchiveLanguage> list = GetLaunageChangeLocationData();
+				ArchiveLanguage item = list.FirstOrDefault(l => string.Equals(l.Language, stored, StringComparison.OrdinalIgnoreCase))
+					?? list.FirstOrDefault(l => string.Equals(l.Code, stored, StringComparison.OrdinalIgnoreCase));
+				if (item != null)
+				{
+					LangCode = item.Code;
+					UICulture_Name = item.Language;
+				}
+			}
+			catch (Exception)
+			{
+			}
 		}
 
 		/// <summary>
