@@ -93,7 +93,7 @@ namespace ScreeRecSetup.Help
         /// <summary>
         /// 印度尼西亚语
         /// </summary>
-        [Language("Turkish", "id-ID", null)]
+        [Language("Indonesian", "id-ID", null)]
         Indonesian
     }
 }

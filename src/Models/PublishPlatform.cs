@@ -100,7 +100,13 @@ namespace ScreeRecSetup.Models
         /// </summary>
         [PaymentSuffix("YandexSEM")]
         [Description("YandexSEM")]
-        YandexSEM = 12
+        YandexSEM = 12,
+        /// <summary>
+        /// QH360SEM
+        /// </summary>
+        [PaymentSuffix("QH360SEM")]
+        [Description("QH360SEM")]
+        QH360SEM = 13
     }
 
     /// <summary>
