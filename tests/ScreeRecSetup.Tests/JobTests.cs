@@ -114,6 +114,40 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
+        public void J8_Qh360ConversionIsSignedWithTheVisitorsSecret()
+        {
+            try
+            {
+                SetupInfo.Current.Init(s =>
+                {
+                    s.Platform = PublishPlatform.QH360SEM;
+                    s.SemDic = new Dictionary<string, object> { { "orginUrl", "https://site360.example/?qhclickid=q1" }, { "qhclickid", "q1" } };
+                });
+                Put(ConfigHost + "ScreenRec-Account.txt", "{\"QH360Config\":{\"other.example\":{\"sign\":\"k0\",\"secret\":\"s0\"}," +
+                    "\"site360.example\":{\"sign\":\"k360\",\"secret\":\"s360\"}}}");
+                Assert.True(AccountConfig.CompletDownConfigFile());
+                Assert.Equal(("k360", "s360"), (SetupInfo.Current.config_sign, SetupInfo.Current.config_secret));
+
+                Assert.Equal("", PostClient.SendEventToBaidu(null, BDConvertType.Install));
+                var post = Posts("convert.dop.360.cn").Last();
+                Assert.Equal("k360", post["appKey"]);
+                Assert.Equal(PostClient.GetMD5WithString("s360" + post["body"]), post["appSign"]);
+                var data = Dict(Json((string)post["body"])["data"]);
+                Assert.Equal("ocpc_ps_convert", data["data_industry"]);
+                Assert.Equal("q1", Dict(data["data_detail"])["qhclickid"]);
+                Assert.Equal("COUSTOMIZE", Dict(data["data_detail"])["event"]);
+
+                PostClient.configPostPreporty();
+                var vid = Json(File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WonderfulScreenRecInstaller", "QH360.vid")));
+                Assert.Equal(("k360", "s360"), ((string)vid["sign"], (string)vid["secret"]));
+            }
+            finally
+            {
+                SetupInfo.Current.Platform = PublishPlatform.Official;
+            }
+        }
+
+        [Fact]
         public void J9_StepReachesTheWarehouseAsValidJson()
         {
             string path = @"C:\Users\" + Guid.NewGuid() + @"\" + new string('x', 600) + @"\ScreenRecorderPlus.Client.exe";
