@@ -123,7 +123,7 @@ namespace ScreeRecSetup.Common
 			GrayUrl = $"https://packages.screenrec.example/web/SemConfig/ScreenRec/ScreenRec-Official.json";
 			//帳號配置,與GrayUrl同一目錄
 			AccountFileName = "ScreenRec-Account.txt";
-			url = $"https://packages.screenrec.example/web/SemConfig/ScreenRec/{AccountFileName}";
+			url = GrayUrl.Substring(0, GrayUrl.LastIndexOf('/') + 1) + AccountFileName;
 
 			Role_OutermostFolder = "WonderfulScreenRecConfig";
 			Role_InnerFileName = "ScreenRec-Official"; //可以是"ScreenRec-Official"(Official) OR "ScreenRec-Apple"(Apple)
