@@ -644,21 +644,7 @@ namespace ScreeRecSetup.Models
 		/// </summary>
 		public static string GetSaveConfigFilePatg(string fileName)
 		{
-			try
-			{
-				string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-				folderPath = Path.Combine(folderPath, SetupInfo.Current.AccountFolder);
-				if (!Directory.Exists(folderPath))
-				{
-					Directory.CreateDirectory(folderPath);
-				}
-				folderPath = Path.Combine(folderPath, fileName + ".vid");
-				return folderPath;
-			}
-			catch (Exception ex)
-			{
-				return "";
-			}
+			return Until.Utils.CreatUserRoleFilePath(fileName + ".vid", SetupInfo.Current.AccountFolder);
 		}
 
 		/// <summary>

@@ -12,7 +12,7 @@ namespace ScreeRecSetup.Until
 	{
 		/// <summary>
 		/// Returns the path of fileName in folder under the roaming AppData folder, creating the
-		/// folder as needed. Returns "" on any failure, as PostClient.GetSaveConfigFilePatg does.
+		/// folder as needed. Returns "" on any failure.
 		/// </summary>
 		public static string CreatUserRoleFilePath(string fileName, string folder)
 		{
