@@ -41,12 +41,12 @@ namespace ScreeRecSetup.Accounts
 			try
 			{
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-				HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
+				using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
 				long totalLength = resp.ContentLength;
-				Stream stream = resp.GetResponseStream();
+				using Stream stream = resp.GetResponseStream();
 				// FileMode.Create truncates an existing file, so a failed download can leave a
 				// partial file behind.
-				Stream stream2 = new FileStream(locationPath, FileMode.Create);
+				using Stream stream2 = new FileStream(locationPath, FileMode.Create);
 				long totalDownloadedByte = 0;
 				byte[] by = new byte[2048];
 				int osize = stream.Read(by, 0, (int)by.Length);
@@ -171,10 +171,10 @@ namespace ScreeRecSetup.Accounts
 				else
 				{
 					HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
-					HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
+					using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
 					long totalLength = resp.ContentLength;
-					Stream stream = resp.GetResponseStream();
-					Stream stream2 = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
+					using Stream stream = resp.GetResponseStream();
+					using Stream stream2 = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
 					long totalDownloadedByte = 0;
 					byte[] by = new byte[2048];
 					int osize = stream.Read(by, 0, (int)by.Length);
@@ -213,10 +213,10 @@ namespace ScreeRecSetup.Accounts
 			try
 			{
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
-				HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
+				using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
 				long totalLength = resp.ContentLength;
-				Stream stream = resp.GetResponseStream();
-				Stream stream2 = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
+				using Stream stream = resp.GetResponseStream();
+				using Stream stream2 = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
 				long totalDownloadedByte = 0;
 				byte[] by = new byte[2048];
 				int osize = stream.Read(by, 0, (int)by.Length);
