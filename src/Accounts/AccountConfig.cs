@@ -136,11 +136,12 @@ namespace ScreeRecSetup.Accounts
 		/// </summary>
 		public static void DownLoadAppConfig(bool isGetDownLoad = false)
 		{
+			bool cached = File.Exists(SetupInfo.Current.GrayRoleLocationPath);
 			try
 			{
 				// A cached channel file is used when present; otherwise it is downloaded from
 				// GrayUrl first.
-				if (File.Exists(SetupInfo.Current.GrayRoleLocationPath))
+				if (cached)
 				{
 					using StreamReader reader = new(SetupInfo.Current.GrayRoleLocationPath, Encoding.UTF8);
 					string config = reader.ReadToEnd();
@@ -156,8 +157,8 @@ namespace ScreeRecSetup.Accounts
 					else
 					{
 						string aa = File.ReadAllText(locationRolePath, Encoding.UTF8);
-						// Expects the JSON to hold config.version; a missing key throws and is
-						// swallowed by the outer catch.
+						// Expects the JSON to hold config.version; a missing key throws, and the
+						// outer catch then downloads the file again.
 						Dictionary<string, object> dic = dict["config"] as Dictionary<string, object>;
 						Dictionary<string, object> head = dic["version"] as Dictionary<string, object>;
 						var result = head.ToDictionary(
@@ -199,7 +200,12 @@ namespace ScreeRecSetup.Accounts
 			}
 			catch (System.Exception)
 			{
-
+				// 渠道文件读不通或没下载完时删掉,下次不再用这份残缺的缓存;读的是缓存时立即重新下载一次
+				try { File.Delete(SetupInfo.Current.GrayRoleLocationPath); } catch { }
+				if (cached && !File.Exists(SetupInfo.Current.GrayRoleLocationPath))
+				{
+					DownLoadAppConfig(isGetDownLoad);
+				}
 			}
 		}
 

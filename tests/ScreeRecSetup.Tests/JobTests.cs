@@ -50,6 +50,14 @@ namespace ScreeRecSetup.Tests
 
             Assert.Equal("b", SetupInfo.Current.ConfigRole);
             Assert.Equal(Mirror + "ScreenRec_b.exe", SetupInfo.Current.DownLoadURL);
+
+            // A cut-off cached config is downloaded again; the stored role stays.
+            File.WriteAllText(SetupInfo.Current.GrayRoleLocationPath, "{\"config\":{\"isOpen\":1,");
+            SetupInfo.Current.DownLoadURL = null;
+            AccountConfig.DownLoadAppConfig();
+
+            Assert.Equal(Mirror + "ScreenRec_new.exe", SetupInfo.Current.DownLoadURL);
+            Assert.Contains("ScreenRec_new.exe", File.ReadAllText(SetupInfo.Current.GrayRoleLocationPath));
         }
 
         [Fact]
