@@ -39,7 +39,7 @@ namespace ScreeRecSetup.Help
                 {
                     var path = new Dictionary<string, object>();
                     path.Add("state", "运行主项目崩溃");
-                    if (!string.IsNullOrEmpty(savePath))
+                    if (!string.IsNullOrEmpty(ex.Message))
                     {
                         path.Add("failReason", AnalysisData.ClipStringToShort(ex.Message));
                     }
