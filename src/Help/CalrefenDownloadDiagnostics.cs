@@ -281,7 +281,7 @@ namespace ScreeRecSetup.Help
                 return "";
             }
             // E.g. 512 of 2048 bytes gives "25"; 1 of 3 gives "33.33".
-            return (bytesReceived * 100.0 / contentLength).ToString("0.##");
+            return (bytesReceived * 100.0 / contentLength).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static string ClipValue(object value)
