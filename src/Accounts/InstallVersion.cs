@@ -36,7 +36,7 @@ namespace ScreeRecSetup.Accounts
                 if (!string.IsNullOrEmpty(ruleStr))
                 {
 
-                    if (ruleStr.Length < 2)
+                    if (ruleStr.Length < 2 && versionDic.ContainsKey(ruleStr))
                     {
                         SetupInfo.Current.ConfigCurrentVersion = versionDic[ruleStr];
                     }
