@@ -91,8 +91,8 @@ namespace ScreeRecSetup.Help
            string sql= string.IsNullOrWhiteSpace( condition) ? "Select " + wmiObjProperty + " FROM " + wmiObjName : "Select " + wmiObjProperty + " FROM " + wmiObjName+" where "+condition;
             try
             {
-                ManagementObjectSearcher drivesearcher = new ManagementObjectSearcher(wmiScope, sql);
-                ManagementObjectCollection moreEnum = drivesearcher.Get();
+                using ManagementObjectSearcher drivesearcher = new ManagementObjectSearcher(wmiScope, sql);
+                using ManagementObjectCollection moreEnum = drivesearcher.Get();
                 T result = default(T);
                 foreach (ManagementObject mo in moreEnum)
                 {
@@ -197,8 +197,8 @@ namespace ScreeRecSetup.Help
         {
             try
             {
-                ManagementClass cimobject1 = new ManagementClass("Win32_Processor");
-                ManagementObjectCollection moc1 = cimobject1.GetInstances();
+                using ManagementClass cimobject1 = new ManagementClass("Win32_Processor");
+                using ManagementObjectCollection moc1 = cimobject1.GetInstances();
                 string CpuID= null;
                 foreach (ManagementObject mo in moc1)
                 {

@@ -68,7 +68,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementClass
+	public class ManagementClass : IDisposable
 	{
 		readonly string path;
 
@@ -81,9 +81,13 @@ namespace System.Management
 		{
 			return new ManagementObjectCollection(Wmi.Instances(path));
 		}
+
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObjectCollection
+	public class ManagementObjectCollection : IDisposable
 	{
 		readonly List<ManagementObject> objects;
 
@@ -95,6 +99,10 @@ namespace System.Management
 		public ManagementObjectEnumerator GetEnumerator()
 		{
 			return new ManagementObjectEnumerator(objects);
+		}
+
+		public void Dispose()
+		{
 		}
 
 		public class ManagementObjectEnumerator : IDisposable
