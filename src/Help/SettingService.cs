@@ -100,10 +100,14 @@ namespace ScreeRecSetup.Help
 					_language = "en-US";//英文
 					this.CurrentItem = _language;
 				}
-				else if (cutLanguage != this.CurrentItem)
+				else
 				{
 					_language = cutLanguage;
-
+					// 列表里选中的语言跟着换
+					if (cutLanguage != (this.CurrentItem as LanguageModel)?.RegionCode)
+					{
+						this.CurrentItem = _language;
+					}
 				}
 
 				// Copied first so that the lookups below do not run against the live
