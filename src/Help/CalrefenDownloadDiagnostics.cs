@@ -425,6 +425,7 @@ namespace ScreeRecSetup.Help
             catch (WebException ex)
             {
                 RecordErrorResponse(ex);
+                ex.Response?.Close();
             }
             catch
             {
