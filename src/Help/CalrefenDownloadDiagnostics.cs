@@ -73,8 +73,8 @@ namespace ScreeRecSetup.Help
             }
 
             // Starts the background geo lookup before the blocking DNS and HEAD probes so it can
-            // overlap them; LoadGeoInfoIfEmpty below still fetches synchronously if the background
-            // one has not filled the values yet.
+            // overlap them; LoadGeoInfoIfEmpty below waits for it, and fetches again only if it
+            // left the values empty.
             EnsureGeoInfoAsync();
             startTime = DateTime.Now;
             firstByteTime = DateTime.MinValue;
@@ -518,22 +518,25 @@ namespace ScreeRecSetup.Help
 
             Task.Run(new Action(() =>
             {
-                LoadGeoInfo();
+                LoadGeoInfoIfEmpty();
             }));
         }
 
         private static void LoadGeoInfoIfEmpty()
         {
-            if (!string.IsNullOrEmpty(country) && !string.IsNullOrEmpty(isp))
+            // One lookup at a time: the background task and Begin or Send share the static fields.
+            lock (GeoLock)
             {
-                return;
+                if (!string.IsNullOrEmpty(country) && !string.IsNullOrEmpty(isp))
+                {
+                    return;
+                }
+                LoadGeoInfo();
             }
-            LoadGeoInfo();
         }
 
         /// <summary>
-        /// Writes the shared static fields without the lock, and can run from the background task
-        /// and from LoadGeoInfoIfEmpty at the same time.
+        /// Writes the shared static fields; called only from LoadGeoInfoIfEmpty, under GeoLock.
         /// </summary>
         private static void LoadGeoInfo()
         {
