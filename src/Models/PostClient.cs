@@ -354,8 +354,8 @@ namespace ScreeRecSetup.Models
 					// first request.
 					request.Headers.ExpectContinue = false;
 					request.Content = content;
-					HttpClient httpClient = new HttpClient(handler);
-					var response = await httpClient.SendAsync(request);
+					using HttpClient httpClient = new HttpClient(handler);
+					using var response = await httpClient.SendAsync(request);
 					servResp = await response.Content.ReadAsStringAsync();
 				}
 			}
@@ -385,13 +385,13 @@ namespace ScreeRecSetup.Models
 			reqStream.Close();
 			try
 			{
-				HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
+				using HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
 				string resultStr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8")).ReadToEnd();
 				return resultStr;
 			}
 			catch (WebException ex)
 			{
-				HttpWebResponse response = (HttpWebResponse)ex.Response;
+				using HttpWebResponse response = (HttpWebResponse)ex.Response;
 				string resultStr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding("utf-8")).ReadToEnd();
 				return resultStr;
 			}
@@ -422,7 +422,7 @@ namespace ScreeRecSetup.Models
 			}
 			catch (WebException ex)
 			{
-				HttpWebResponse response = (HttpWebResponse)ex.Response;
+				using HttpWebResponse response = (HttpWebResponse)ex.Response;
 				string resultStr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding("utf-8")).ReadToEnd();
 				return resultStr;
 			}
@@ -575,7 +575,7 @@ namespace ScreeRecSetup.Models
 				reqStream.Write(bs, 0, bs.Length);
 				reqStream.Close();
 
-				HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
+				using HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
 				string resultStr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8")).ReadToEnd();
 				Console.WriteLine(resultStr);
 			}
