@@ -368,8 +368,7 @@ namespace ScreeRecSetup.Models
 
 		/// <summary>
 		/// Synchronous JSON POST. A WebException with a response returns the error body instead;
-		/// one without a response (no connection, for example) leaves ex.Response null and fails
-		/// when reading it.
+		/// one without a response (no connection, for example) is thrown on to the caller.
 		/// </summary>
 		private static string HTTPPostNormal(string url, string jsonStr)
 		{
@@ -392,6 +391,7 @@ namespace ScreeRecSetup.Models
 			catch (WebException ex)
 			{
 				using HttpWebResponse response = (HttpWebResponse)ex.Response;
+				if (response == null) throw;
 				string resultStr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding("utf-8")).ReadToEnd();
 				return resultStr;
 			}
@@ -423,6 +423,7 @@ namespace ScreeRecSetup.Models
 			catch (WebException ex)
 			{
 				using HttpWebResponse response = (HttpWebResponse)ex.Response;
+				if (response == null) throw;
 				string resultStr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding("utf-8")).ReadToEnd();
 				return resultStr;
 			}
