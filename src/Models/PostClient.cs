@@ -252,8 +252,8 @@ namespace ScreeRecSetup.Models
 							SendMsgToQH(SetupInfo.Current.SemDic["qhclickid"] as string, "ADVISORY_BUTTON");
 						}
 					}
-					// The 360 branch always returns an empty string, because HttpQHRequest
-					// swallows its own errors.
+					// The 360 branch returns an empty string once the request succeeds; a failed
+					// one comes back as its exception text below.
 					return "";
 				}
 				catch (Exception ex)
@@ -582,7 +582,8 @@ namespace ScreeRecSetup.Models
 			}
 			catch (Exception e)
 			{
-
+				// 失败交给调用方, SendEventToBaidu 把它作为文本返回
+				throw;
 			}
 		}
 
