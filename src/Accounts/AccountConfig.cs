@@ -147,7 +147,8 @@ namespace ScreeRecSetup.Accounts
 					string config = reader.ReadToEnd();
 					var javaScript = new JavaScriptSerializer();
 
-					var dict = javaScript.Deserialize<Dictionary<string, object>>(config);
+					// 空文件(下载没写进内容)解析出 null,也按读不通处理
+					var dict = javaScript.Deserialize<Dictionary<string, object>>(config) ?? throw new Exception("渠道文件是空的");
 					// Without a saved role file the config is saved fresh; with one, the stored
 					// role picks the download URL.
 					if (!File.Exists(locationRolePath))

@@ -58,6 +58,14 @@ namespace ScreeRecSetup.Tests
 
             Assert.Equal(Mirror + "ScreenRec_new.exe", SetupInfo.Current.DownLoadURL);
             Assert.Contains("ScreenRec_new.exe", File.ReadAllText(SetupInfo.Current.GrayRoleLocationPath));
+
+            // So is an empty one, before any role is stored: the role is drawn from the new weights.
+            File.WriteAllText(SetupInfo.Current.GrayRoleLocationPath, "");
+            File.Delete(AccountConfig.locationRolePath);
+            AccountConfig.DownLoadAppConfig();
+
+            Assert.Equal("a", SetupInfo.Current.ConfigRole);
+            Assert.Equal(SetupInfo.Current.Package_Start_Link + "ScreenRec_a.exe", SetupInfo.Current.DownLoadURL);
         }
 
         [Fact]
