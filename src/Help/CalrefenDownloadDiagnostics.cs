@@ -19,7 +19,6 @@ namespace ScreeRecSetup.Help
     public class CalrefenDownloadDiagnostics
     {
         private const string CalrefenHost = "download.setup-files.example";
-        private const int ValueMaxLength = 500;
         /// <summary>
         /// Geo lookup endpoints, tried in order; the first one that yields a country or an ISP
         /// wins.
@@ -286,12 +285,7 @@ namespace ScreeRecSetup.Help
 
         private static string ClipValue(object value)
         {
-            string text = value == null ? "" : value.ToString();
-            if (text.Length > ValueMaxLength)
-            {
-                return text.Substring(0, ValueMaxLength);
-            }
-            return text;
+            return AnalysisData.ClipStringToShort(value == null ? "" : value.ToString());
         }
 
         private static string GetHost(string url)
