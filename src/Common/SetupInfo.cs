@@ -1,11 +1,3 @@
-using ScreeRecSetup.ViewModel;
-using System;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using static System.Windows.Forms.DataFormats;
-
 namespace ScreeRecSetup.Common
 {
 	using System;
@@ -35,7 +27,6 @@ namespace ScreeRecSetup.Common
 		string accountFileName;
 		string accountFolder;
 		string installerDir;
-		string grayUrl;
 		/// <summary>
 		/// Both culture fields are captured once at construction and do not follow later changes of
 		/// the UI culture.
@@ -98,7 +89,6 @@ namespace ScreeRecSetup.Common
 		public string config_secret = "";
 		public string config_token = "";
 		public string config_domain = "";
-		private string osVersion = "";
 		public string BD_Url = "";
 		public Dictionary<string, object> SemDic = new Dictionary<string, object>();
 
