@@ -42,21 +42,18 @@ namespace ScreeRecSetup.Accounts
 			{
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
 				using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
-				long totalLength = resp.ContentLength;
 				using Stream stream = resp.GetResponseStream();
 				// FileMode.Create truncates an existing file, so a failed download can leave a
 				// partial file behind.
-				using Stream stream2 = new FileStream(locationPath, FileMode.Create);
-				long totalDownloadedByte = 0;
-				byte[] by = new byte[2048];
-				int osize = stream.Read(by, 0, (int)by.Length);
-				while (osize > 0)
+				using Stream fileStream = new FileStream(locationPath, FileMode.Create);
+				byte[] buffer = new byte[2048];
+				int readSize = stream.Read(buffer, 0, buffer.Length);
+				while (readSize > 0)
 				{
-					totalDownloadedByte = osize + totalDownloadedByte;
-					stream2.Write(by, 0, osize);
-					osize = stream.Read(by, 0, (int)by.Length);
+					fileStream.Write(buffer, 0, readSize);
+					readSize = stream.Read(buffer, 0, buffer.Length);
 				}
-				stream2.Close();
+				fileStream.Close();
 				stream.Close();
 				downLoadOver();
 			}
@@ -157,7 +154,7 @@ namespace ScreeRecSetup.Accounts
 					}
 					else
 					{
-						string aa = File.ReadAllText(locationRolePath, Encoding.UTF8);
+						string role = File.ReadAllText(locationRolePath, Encoding.UTF8);
 						// Expects the JSON to hold config.version; a missing key throws, and the
 						// outer catch then downloads the file again.
 						Dictionary<string, object> dic = dict["config"] as Dictionary<string, object>;
@@ -166,27 +163,24 @@ namespace ScreeRecSetup.Accounts
 						kvp => kvp.Key,
 						kvp => kvp.Value.ToString()
 						);
-						InstallVersion.GetDownLoadURL(result, aa, isGetDownLoad);
-						SetupInfo.Current.ConfigRole = aa;
+						InstallVersion.GetDownLoadURL(result, role, isGetDownLoad);
+						SetupInfo.Current.ConfigRole = role;
 					}
 				}
 				else
 				{
 					HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
 					using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
-					long totalLength = resp.ContentLength;
 					using Stream stream = resp.GetResponseStream();
-					using Stream stream2 = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
-					long totalDownloadedByte = 0;
-					byte[] by = new byte[2048];
-					int osize = stream.Read(by, 0, (int)by.Length);
-					while (osize > 0)
+					using Stream fileStream = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
+					byte[] buffer = new byte[2048];
+					int readSize = stream.Read(buffer, 0, buffer.Length);
+					while (readSize > 0)
 					{
-						totalDownloadedByte = osize + totalDownloadedByte;
-						stream2.Write(by, 0, osize);
-						osize = stream.Read(by, 0, (int)by.Length);
+						fileStream.Write(buffer, 0, readSize);
+						readSize = stream.Read(buffer, 0, buffer.Length);
 					}
-					stream2.Close();
+					fileStream.Close();
 					stream.Close();
 					if (File.Exists(SetupInfo.Current.GrayRoleLocationPath))
 					{
@@ -221,19 +215,16 @@ namespace ScreeRecSetup.Accounts
 			{
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
 				using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
-				long totalLength = resp.ContentLength;
 				using Stream stream = resp.GetResponseStream();
-				using Stream stream2 = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
-				long totalDownloadedByte = 0;
-				byte[] by = new byte[2048];
-				int osize = stream.Read(by, 0, (int)by.Length);
-				while (osize > 0)
+				using Stream fileStream = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
+				byte[] buffer = new byte[2048];
+				int readSize = stream.Read(buffer, 0, buffer.Length);
+				while (readSize > 0)
 				{
-					totalDownloadedByte = osize + totalDownloadedByte;
-					stream2.Write(by, 0, osize);
-					osize = stream.Read(by, 0, (int)by.Length);
+					fileStream.Write(buffer, 0, readSize);
+					readSize = stream.Read(buffer, 0, buffer.Length);
 				}
-				stream2.Close();
+				fileStream.Close();
 				stream.Close();
 				if (File.Exists(SetupInfo.Current.AccountLocationPath))
 				{
