@@ -18,21 +18,6 @@ namespace ScreeRecSetup.Accounts
         {
             try
             {
-                string linkKeyShot = "";
-                foreach (var key in versionDic.Keys)
-                {
-                    if (!key.Contains("url"))
-                    {
-                        if (linkKeyShot.Length == 0)
-                        {
-                            linkKeyShot = versionDic[key];
-                        }
-                        else
-                        {
-                            linkKeyShot = linkKeyShot + "-" + versionDic[key];
-                        }
-                    }
-                }
                 if (!string.IsNullOrEmpty(ruleStr))
                 {
 
@@ -44,7 +29,7 @@ namespace ScreeRecSetup.Accounts
                 var urlRole = ruleStr + "-name";
                 if (versionDic.ContainsKey(urlRole) && !string.IsNullOrEmpty(versionDic[urlRole]))
                 {
-                    var nv = versionDic[urlRole];
+                    var packageFileName = versionDic[urlRole];
                     var hostRole = ruleStr + "-host";
                     var selectedHost = "";
                     if (versionDic.ContainsKey(hostRole))
@@ -57,18 +42,18 @@ namespace ScreeRecSetup.Accounts
                     SetupInfo.Current.HasFallbackToAliyun = false;
                     SetupInfo.Current.BunnyFirstDownloadReported = false;
                     SetupInfo.Current.BunnyHostResult = "";
-                    SetupInfo.Current.DownLoadFallbackURL = BuildPackageUrl("https://cdn.example", nv);
+                    SetupInfo.Current.DownLoadFallbackURL = BuildPackageUrl("https://cdn.example", packageFileName);
                     if (string.IsNullOrWhiteSpace(selectedHost))
                     {
-                        SetupInfo.Current.DownLoadURL = SetupInfo.Current.Package_Start_Link + nv;
+                        SetupInfo.Current.DownLoadURL = SetupInfo.Current.Package_Start_Link + packageFileName;
                     }
                     else
                     {
-                        SetupInfo.Current.DownLoadURL = BuildPackageUrl(selectedHost, nv);
+                        SetupInfo.Current.DownLoadURL = BuildPackageUrl(selectedHost, packageFileName);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -123,8 +108,8 @@ namespace ScreeRecSetup.Accounts
 
                 if (dict.ContainsKey("config"))
                 {
-                    var latestAsyncDic = dict["config"] as Dictionary<string, object>;
-                    if (latestAsyncDic.ContainsKey("isOpen"))
+                    var configDic = dict["config"] as Dictionary<string, object>;
+                    if (configDic.ContainsKey("isOpen"))
                     {
                         //如果配置文件存在就直接勇配置文件的规则
                         if (File.Exists(AccountConfig.locationRolePath))
@@ -133,22 +118,21 @@ namespace ScreeRecSetup.Accounts
                         }
                         else
                         {
-                            var ab_configBaseList = latestAsyncDic["ab_config"];
-                            var ab_configList = (System.Collections.ArrayList)latestAsyncDic["ab_config"];
+                            var ab_configList = (System.Collections.ArrayList)configDic["ab_config"];
                             List<Dictionary<string, string>> ab_configListStr = new List<Dictionary<string, string>>();
                             foreach (var dictItem in ab_configList)
                             {
                                 var dictFlag = dictItem as Dictionary<string, object>;
-                                var dd = dictFlag.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
-                                ab_configListStr.Add(dd);
+                                var ruleDic = dictFlag.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
+                                ab_configListStr.Add(ruleDic);
                             }
                             AB_Config = configeRoluTraffic(ab_configListStr, true);
                         }
 
                         //configeRoluTraffic配置根据流量分发型
-                        Until.Utils.TxtFileOverwrite(AccountConfig.locationRolePath, AB_Config);
+                        Utils.TxtFileOverwrite(AccountConfig.locationRolePath, AB_Config);
                         //打开软件时的下载配置
-                        var verJson = latestAsyncDic["version"] as Dictionary<string, object>;
+                        var verJson = configDic["version"] as Dictionary<string, object>;
                         var versionDic = verJson.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
                         GetDownLoadURL(versionDic, AB_Config, isGetDownLoad);
                         //下载的规则
@@ -198,7 +182,7 @@ namespace ScreeRecSetup.Accounts
 
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
