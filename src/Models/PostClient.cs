@@ -287,8 +287,7 @@ namespace ScreeRecSetup.Models
 					dataDic.Add("token", token);
 					dataDic.Add("conversionTypes", new List<object>() { conversionTypeDic });
 
-					var resultStr = HTTPPostNormal(baiduAPI, ToJson(dataDic));
-					return resultStr;
+					return HTTPPostNormal(baiduAPI, ToJson(dataDic));
 				}
 				catch (Exception ex)
 				{
@@ -305,9 +304,7 @@ namespace ScreeRecSetup.Models
 		{
 			try
 			{
-				var failReason = ToJson(data);
-				var result = await HttpPostMultipartFormData(WMAPI, ToJson(data), "body");
-				return result;
+				return await HttpPostMultipartFormData(WMAPI, ToJson(data), "body");
 			}
 			catch (Exception e)
 			{
@@ -323,8 +320,7 @@ namespace ScreeRecSetup.Models
 				paramsDic.Add("statue", statue);
 				paramsDic.Add("FionMsg", fionMsg);
 				var data = AnalysisData.GetAnalysisData("CalrefenClineDown", paramsDic);
-				var result = await HttpPostMultipartFormData(WMAPI, ToJson(data), "body");
-				return result;
+				return await HttpPostMultipartFormData(WMAPI, ToJson(data), "body");
 			}
 			catch (Exception e)
 			{
@@ -377,8 +373,7 @@ namespace ScreeRecSetup.Models
 
 			byte[] bs = System.Text.Encoding.UTF8.GetBytes(jsonStr);
 			httpWebRequest.ContentType = "application/json";
-			int length = bs.Length;
-			httpWebRequest.ContentLength = length;
+			httpWebRequest.ContentLength = bs.Length;
 			Stream reqStream = httpWebRequest.GetRequestStream();
 			reqStream.Write(bs, 0, bs.Length);
 			reqStream.Close();
@@ -412,13 +407,13 @@ namespace ScreeRecSetup.Models
 				Stream webStream = response.GetResponseStream();//取得流
 				if (webStream == null)
 				{
-					return "网络错误(Network error)：" + (new ArgumentNullException("webStream"))?.ToString();
+					return "网络错误(Network error)：" + new ArgumentNullException("webStream").ToString();
 				}
 				StreamReader webStreamReader = new StreamReader(webStream, Encoding.UTF8);
 				string webContent = webStreamReader.ReadToEnd();
 				response.Close();
 				webStreamReader.Close();
-				return webContent; ;
+				return webContent;
 			}
 			catch (WebException ex)
 			{
@@ -463,12 +458,11 @@ namespace ScreeRecSetup.Models
 		}
 
 		/// <summary>
-		/// Keys are written without escaping; the string.Join over a single string leaves the value
-		/// unchanged.
+		/// Keys are written without escaping.
 		/// </summary>
 		private static string DictionaryToJson(Dictionary<string, object> dict)
 		{
-			IEnumerable<string> values = dict.Select(d => string.Format("\"{0}\": {1}", d.Key, string.Join(",", ToJson(d.Value))));
+			IEnumerable<string> values = dict.Select(d => string.Format("\"{0}\": {1}", d.Key, ToJson(d.Value)));
 			return "{" + string.Join(",", values) + "}";
 		}
 
@@ -486,13 +480,13 @@ namespace ScreeRecSetup.Models
 		public static byte[] GZipCompressString(string rawString)
 		{
 			// Returns null for a null or empty input instead of an empty archive.
-			if (string.IsNullOrEmpty(rawString) || rawString.Length == 0)
+			if (string.IsNullOrEmpty(rawString))
 			{
 				return null;
 			}
 			else
 			{
-				byte[] rawData = System.Text.Encoding.UTF8.GetBytes(rawString.ToString());
+				byte[] rawData = System.Text.Encoding.UTF8.GetBytes(rawString);
 				return Compress(rawData);
 			}
 		}
@@ -570,8 +564,7 @@ namespace ScreeRecSetup.Models
 
 				byte[] bs = System.Text.Encoding.UTF8.GetBytes(requestDataStr);
 				httpWebRequest.ContentType = "application/json";
-				int length = bs.Length;
-				httpWebRequest.ContentLength = length;
+				httpWebRequest.ContentLength = bs.Length;
 				Stream reqStream = httpWebRequest.GetRequestStream();
 				reqStream.Write(bs, 0, bs.Length);
 				reqStream.Close();
@@ -580,7 +573,7 @@ namespace ScreeRecSetup.Models
 				string resultStr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8")).ReadToEnd();
 				Console.WriteLine(resultStr);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				// 失败交给调用方, SendEventToBaidu 把它作为文本返回
 				throw;
@@ -634,7 +627,7 @@ namespace ScreeRecSetup.Models
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 
 			}
@@ -696,7 +689,7 @@ namespace ScreeRecSetup.Models
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 
 			}
