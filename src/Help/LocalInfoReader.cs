@@ -91,16 +91,16 @@ namespace ScreeRecSetup.Help
            string sql= string.IsNullOrWhiteSpace( condition) ? "Select " + wmiObjProperty + " FROM " + wmiObjName : "Select " + wmiObjProperty + " FROM " + wmiObjName+" where "+condition;
             try
             {
-                using ManagementObjectSearcher drivesearcher = new ManagementObjectSearcher(wmiScope, sql);
-                using ManagementObjectCollection moreEnum = drivesearcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiScope, sql);
+                using ManagementObjectCollection results = searcher.Get();
                 T result = default(T);
-                foreach (ManagementObject mo in moreEnum)
+                foreach (ManagementObject mo in results)
                 {
-                    object oid = mo[wmiObjProperty];
+                    object value = mo[wmiObjProperty];
 
-                    if (oid == null) continue;
+                    if (value == null) continue;
 
-                    result = (T)oid;
+                    result = (T)value;
                     mo.Dispose();
                     return result;
                 }
@@ -120,8 +120,6 @@ namespace ScreeRecSetup.Help
 
         private void ReadInfo()
         {
-            DirectoryInfo sDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-
             string manufacturer = ReadByWMI<string>(@"root\cimv2", "Win32_Computersystem","Manufacturer",null);
 
             string model = ReadByWMI<string>(@"root\cimv2", "Win32_Computersystem", "Model",null);
@@ -133,13 +131,13 @@ namespace ScreeRecSetup.Help
 
             // On machines with no Win32_DesktopMonitor data this yields 0, so the screen size
             // becomes 0.
-            uint screeHeigth = ReadByWMI<uint>(@"root\cimv2", "Win32_DesktopMonitor", "ScreenHeight", null);
+            uint screenHeight = ReadByWMI<uint>(@"root\cimv2", "Win32_DesktopMonitor", "ScreenHeight", null);
 
             uint screenWidth = ReadByWMI<uint>(@"root\cimv2", "Win32_DesktopMonitor", "ScreenWidth", null);
 
             string culture = System.Globalization.CultureInfo.CurrentUICulture.Name;
 
-            string langauge = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            string language = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 
             // Uses the base offset only, so daylight saving is not reflected; e.g. "08:00:00".
             string timezone = TimeZoneInfo.Local.BaseUtcOffset.ToString();
@@ -183,9 +181,9 @@ namespace ScreeRecSetup.Help
             if (osVersion!=null&&osArchitecture!=null)
                 OSVersion = osVersion + "-" + osArchitecture;
             TimeZone = timezone;
-            Language = langauge;
+            Language = language;
             Country = culture;
-            ScreenHeight = (int)screeHeigth;
+            ScreenHeight = (int)screenHeight;
             ScreenWidth = (int)screenWidth;
             // Bytes are rounded up to whole GB, e.g. 8,470,000,000 bytes gives "8GB".
             PhysicalMemory = Math.Ceiling(memory / 1024ul / 1024ul / 1024d) + "GB";
@@ -197,13 +195,11 @@ namespace ScreeRecSetup.Help
         {
             try
             {
-                using ManagementClass cimobject1 = new ManagementClass("Win32_Processor");
-                using ManagementObjectCollection moc1 = cimobject1.GetInstances();
-                string CpuID= null;
-                foreach (ManagementObject mo in moc1)
+                using ManagementClass processorClass = new ManagementClass("Win32_Processor");
+                using ManagementObjectCollection processors = processorClass.GetInstances();
+                foreach (ManagementObject mo in processors)
                 {
-                    CpuID = mo.Properties["ProcessorId"].Value.ToString();
-                    return CpuID;
+                    return mo.Properties["ProcessorId"].Value.ToString();
                 }
                 return "";
             }
@@ -220,8 +216,6 @@ namespace ScreeRecSetup.Help
         {
             try
             {
-                string softwareType = string.Empty;
-                string location = string.Empty;
                 Microsoft.Win32.RegistryKey swBaseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 Microsoft.Win32.RegistryKey swBaseKey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
                 Microsoft.Win32.RegistryKey sk1 = swBaseKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
