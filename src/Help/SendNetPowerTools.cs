@@ -24,26 +24,26 @@ namespace ScreeRecSetup.Help
         {
             try
             {
-                var path = new Dictionary<string, object>();
-                path.Add("state", "运行主项目失败");
+                var dic = new Dictionary<string, object>();
+                dic.Add("state", "运行主项目失败");
                 if (!string.IsNullOrEmpty(savePath))
                 {
-                    path.Add("exeSavePath", AnalysisData.ClipStringToShort(savePath));
+                    dic.Add("exeSavePath", AnalysisData.ClipStringToShort(savePath));
                 }
-                var dictInfo = AnalysisData.GetAnalysisData("install_progress", path);
+                var dictInfo = AnalysisData.GetAnalysisData("install_progress", dic);
                 PostClient.SendEventToWM(dictInfo);
             }
             catch (Exception ex)
             {
                 try
                 {
-                    var path = new Dictionary<string, object>();
-                    path.Add("state", "运行主项目崩溃");
+                    var dic = new Dictionary<string, object>();
+                    dic.Add("state", "运行主项目崩溃");
                     if (!string.IsNullOrEmpty(ex.Message))
                     {
-                        path.Add("failReason", AnalysisData.ClipStringToShort(ex.Message));
+                        dic.Add("failReason", AnalysisData.ClipStringToShort(ex.Message));
                     }
-                    var dictInfo = AnalysisData.GetAnalysisData("install_progress", path);
+                    var dictInfo = AnalysisData.GetAnalysisData("install_progress", dic);
                     PostClient.SendEventToWM(dictInfo);
                 }
                 catch (Exception)
@@ -70,7 +70,7 @@ namespace ScreeRecSetup.Help
         {
             try
             {
-                RecordInstallOverData("下载完成，文件大小 " + (fileSize.ToString()));
+                RecordInstallOverData("下载完成，文件大小 " + fileSize.ToString());
             }
             catch (Exception){}
         }
