@@ -131,9 +131,8 @@ namespace ScreeRecSetup.Help
             fallbackReason = reason ?? "";
             cancelSource = source ?? "";
             webExceptionStatus = GetWebExceptionStatus(error);
-            // Must run before ClassifyError and BuildRawError only in the sense that it fills
-            // httpStatusCode and cdnServer from the error response; the classification itself uses
-            // only reason and error.
+            // Fills httpStatusCode and cdnServer from the error response; the classification below
+            // uses only reason and error.
             RecordErrorResponse(error);
             errorType = ClassifyError(reason, error);
             rawError = BuildRawError(reason, error);
@@ -510,10 +509,7 @@ namespace ScreeRecSetup.Help
                 geoRequested = true;
             }
 
-            Task.Run(new Action(() =>
-            {
-                LoadGeoInfoIfEmpty();
-            }));
+            Task.Run(() => LoadGeoInfoIfEmpty());
         }
 
         private static void LoadGeoInfoIfEmpty()
