@@ -193,7 +193,7 @@ namespace ScreeRecSetup.Help
 	public class LanguageModel : IComparable<LanguageModel>
 	{
 		/// <summary>
-		/// Compares FieldName ordinally-by-culture; a null argument throws.
+		/// Compares FieldName by the current culture; a null argument throws.
 		/// </summary>
 		public int CompareTo(LanguageModel compareModel)
 		{
