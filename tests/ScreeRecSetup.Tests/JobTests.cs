@@ -27,7 +27,7 @@ namespace ScreeRecSetup.Tests
             "\"a-name\":\"ScreenRec_a.exe\",\"b-name\":\"" + bName + "\",\"b-host\":\"https://download.setup-files.example/\"}}}";
 
         [Fact]
-        public void J5_ChannelConfigPicksRoleAndDownloadUrl()
+        public void ChannelConfigPicksRoleAndDownloadUrl()
         {
             File.Delete(SetupInfo.Current.GrayRoleLocationPath);
             File.Delete(AccountConfig.locationRolePath);
@@ -69,7 +69,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J6_AccountConfigGivesTheVisitorsToken()
+        public void AccountConfigGivesTheVisitorsToken()
         {
             SetupInfo.Current.Init(s =>
             {
@@ -91,7 +91,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J7_CampaignLookUp()
+        public void CampaignLookUp()
         {
             Put("sem.appservice.example/pull/record/getDownloadLog?fileName=kid-ok.exe",
                 "{\"code\":200,\"data\":{\"orginUrl\":\"https://sitea.example/?bd_vid=1\",\"kid\":\"k1\"}}");
@@ -110,7 +110,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J8_ConversionGoesToBaiduWithTheVisitorsToken()
+        public void ConversionGoesToBaiduWithTheVisitorsToken()
         {
             SetupInfo.Current.Init(s =>
             {
@@ -130,7 +130,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J8_Qh360ConversionIsSignedWithTheVisitorsSecret()
+        public void Qh360ConversionIsSignedWithTheVisitorsSecret()
         {
             try
             {
@@ -164,7 +164,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J9_StepReachesTheWarehouseAsValidJson()
+        public void StepReachesTheWarehouseAsValidJson()
         {
             string path = @"C:\Users\" + Guid.NewGuid() + @"\" + new string('x', 600) + @"\ScreenRecorderPlus.Client.exe";
 
@@ -179,7 +179,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J10_MirrorDownloadDiagnostics()
+        public void MirrorDownloadDiagnostics()
         {
             string eventFile = Path.Combine(Path.GetDirectoryName(AccountConfig.locationRolePath), "calrefen_download_event.txt");
             string file = "diag-" + Guid.NewGuid() + ".exe";
@@ -227,7 +227,7 @@ namespace ScreeRecSetup.Tests
         }
 
         [Fact]
-        public void J11_DeviceFacts()
+        public void DeviceFacts()
         {
             ulong kb = ulong.Parse(Regex.Match(File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")), @"\d+").Value);
             var info = LocalInfoReader.Instance;
