@@ -153,7 +153,7 @@ namespace ScreeRecSetup.Accounts
         /// <returns></returns>
         public static string configeRoluTraffic(List<Dictionary<string, string>> ab_config, bool isDownLinkRule = false)
         {
-            string confideRole = "a";
+            string configRole = "a";
             try
             {
                 if (ab_config != null && ab_config.Count > 0)
@@ -175,8 +175,8 @@ namespace ScreeRecSetup.Accounts
                         curTotalValue += (int)Math.Round(valueInit, 0);
                         if (curTotalValue > randomValue)
                         {
-                            confideRole = item.First().Key;
-                            return confideRole;
+                            configRole = item.First().Key;
+                            return configRole;
                         }
                     }
 
@@ -187,7 +187,7 @@ namespace ScreeRecSetup.Accounts
 
             }
 
-            return confideRole;
+            return configRole;
 
         }
 

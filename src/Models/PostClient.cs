@@ -69,8 +69,8 @@ namespace ScreeRecSetup.Models
 			{
 				var semloadUrl = $"{lantanexAPI}{appName}";
 				var resultInfo = HTTPGetNormal(semloadUrl);
-				JavaScriptSerializer jsonpSerial = new JavaScriptSerializer();
-				Dictionary<string, object> resultDic = (Dictionary<string, object>)jsonpSerial.DeserializeObject(resultInfo);
+				JavaScriptSerializer serializer = new JavaScriptSerializer();
+				Dictionary<string, object> resultDic = (Dictionary<string, object>)serializer.DeserializeObject(resultInfo);
 
 				int code = 400;
 				bool hasCode = false;
@@ -157,8 +157,8 @@ namespace ScreeRecSetup.Models
 			{
 				var semloadUrl = $"{semAPI}{appName}";
 				var resultInfo = HTTPGetNormal(semloadUrl);
-				JavaScriptSerializer jsonpSerial = new JavaScriptSerializer();
-				Dictionary<string, object> resultDic = (Dictionary<string, object>)jsonpSerial.DeserializeObject(resultInfo);
+				JavaScriptSerializer serializer = new JavaScriptSerializer();
+				Dictionary<string, object> resultDic = (Dictionary<string, object>)serializer.DeserializeObject(resultInfo);
 
 				int code = 400;
 				bool hasCode = false;
@@ -517,19 +517,19 @@ namespace ScreeRecSetup.Models
 		public static void SendMsgToQH(string qhclickid, string eventName)
 		{
 			//先拼接第一层字典
-			var fistDataDic = new Dictionary<string, object>();
-			fistDataDic.Add("data_industry", "ocpc_ps_convert");
+			var firstDataDic = new Dictionary<string, object>();
+			firstDataDic.Add("data_industry", "ocpc_ps_convert");
 
 			//拼接第二层
 			var detailDic = new Dictionary<string, object>();
 			detailDic.Add("qhclickid", qhclickid);
 			detailDic.Add("event", eventName);
 
-			fistDataDic.Add("data_detail", detailDic);
+			firstDataDic.Add("data_detail", detailDic);
 
 			//拼接第一层外面那层
 			var resultDataDic = new Dictionary<string, object>();
-			resultDataDic.Add("data", fistDataDic);
+			resultDataDic.Add("data", firstDataDic);
 
 			HttpQHRequest(resultDataDic);
 		}
@@ -548,15 +548,15 @@ namespace ScreeRecSetup.Models
 					sign = SetupInfo.Current.config_sign;
 				}
 
-				var secrect = "";
+				var secret = "";
 				if (!string.IsNullOrEmpty(SetupInfo.Current.config_secret))
 				{
-					secrect = SetupInfo.Current.config_secret;
+					secret = SetupInfo.Current.config_secret;
 				}
 				// The signature is the MD5 of the secret followed by the exact body bytes sent, so
 				// the body must be written from this same requestDataStr and not serialized again.
 				var requestDataStr = ToJson(dict);
-				var md5Str = $"{secrect}{requestDataStr}";
+				var md5Str = $"{secret}{requestDataStr}";
 				var md5Result = GetMD5WithString(md5Str);
 
 				httpWebRequest.Headers["App-Key"] = sign;
@@ -622,8 +622,8 @@ namespace ScreeRecSetup.Models
 					if (!string.IsNullOrEmpty(SetupInfo.Current.config_token))
 					{
 						token = SetupInfo.Current.config_token;
-						var temoPath = GetSaveConfigFilePatg("token");
-						File.WriteAllText(temoPath, token, Encoding.UTF8);
+						var tokenPath = GetSaveConfigFilePatg("token");
+						File.WriteAllText(tokenPath, token, Encoding.UTF8);
 					}
 				}
 			}
