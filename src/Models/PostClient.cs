@@ -534,50 +534,42 @@ namespace ScreeRecSetup.Models
 			HttpQHRequest(resultDataDic);
 		}
 
-		//向360SEM这边发
+		//向360SEM这边发; 失败交给调用方, SendEventToBaidu 把它作为文本返回
 		public static void HttpQHRequest(Dictionary<string, object> dict)
 		{
-			try
+			HttpWebRequest httpWebRequest = WebRequest.Create(QHApi) as HttpWebRequest;
+			httpWebRequest.Method = "POST";
+			httpWebRequest.ContentType = "application/json;charset=utf-8";
+			var sign = "";
+			if (!string.IsNullOrEmpty(SetupInfo.Current.config_sign))
 			{
-				HttpWebRequest httpWebRequest = WebRequest.Create(QHApi) as HttpWebRequest;
-				httpWebRequest.Method = "POST";
-				httpWebRequest.ContentType = "application/json;charset=utf-8";
-				var sign = "";
-				if (!string.IsNullOrEmpty(SetupInfo.Current.config_sign))
-				{
-					sign = SetupInfo.Current.config_sign;
-				}
-
-				var secret = "";
-				if (!string.IsNullOrEmpty(SetupInfo.Current.config_secret))
-				{
-					secret = SetupInfo.Current.config_secret;
-				}
-				// The signature is the MD5 of the secret followed by the exact body bytes sent, so
-				// the body must be written from this same requestDataStr and not serialized again.
-				var requestDataStr = ToJson(dict);
-				var md5Str = $"{secret}{requestDataStr}";
-				var md5Result = GetMD5WithString(md5Str);
-
-				httpWebRequest.Headers["App-Key"] = sign;
-				httpWebRequest.Headers["App-Sign"] = md5Result;
-
-				byte[] bs = System.Text.Encoding.UTF8.GetBytes(requestDataStr);
-				httpWebRequest.ContentType = "application/json";
-				httpWebRequest.ContentLength = bs.Length;
-				Stream reqStream = httpWebRequest.GetRequestStream();
-				reqStream.Write(bs, 0, bs.Length);
-				reqStream.Close();
-
-				using HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
-				string resultStr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8")).ReadToEnd();
-				Console.WriteLine(resultStr);
+				sign = SetupInfo.Current.config_sign;
 			}
-			catch (Exception)
+
+			var secret = "";
+			if (!string.IsNullOrEmpty(SetupInfo.Current.config_secret))
 			{
-				// 失败交给调用方, SendEventToBaidu 把它作为文本返回
-				throw;
+				secret = SetupInfo.Current.config_secret;
 			}
+			// The signature is the MD5 of the secret followed by the exact body bytes sent, so
+			// the body must be written from this same requestDataStr and not serialized again.
+			var requestDataStr = ToJson(dict);
+			var md5Str = $"{secret}{requestDataStr}";
+			var md5Result = GetMD5WithString(md5Str);
+
+			httpWebRequest.Headers["App-Key"] = sign;
+			httpWebRequest.Headers["App-Sign"] = md5Result;
+
+			byte[] bs = System.Text.Encoding.UTF8.GetBytes(requestDataStr);
+			httpWebRequest.ContentType = "application/json";
+			httpWebRequest.ContentLength = bs.Length;
+			Stream reqStream = httpWebRequest.GetRequestStream();
+			reqStream.Write(bs, 0, bs.Length);
+			reqStream.Close();
+
+			using HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
+			string resultStr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8")).ReadToEnd();
+			Console.WriteLine(resultStr);
 		}
 
 		/// <summary>
